@@ -45,6 +45,13 @@ namespace BraroRo
         }
     }
 
+    internal sealed class Item
+    {
+        public string name { get; set; }
+
+        public bool counted { get; set; }
+    }
+
     internal sealed class BoxDialog
     {
         public readonly BoxDefinition Box;
