@@ -37,11 +37,11 @@ namespace BraroRo
             }
             catch (IOException) { return definitions; }
             catch (UnauthorizedAccessException) { return definitions; }
-            return definitions.Concat(loaded.Select(box => new BoxDefinition
+            return definitions.Select(box => loaded.ContainsKey(box.id) ? new BoxDefinition
             {
-                id = box.Key,
-                name = box.Value
-            })).ToArray();
+                id = box.id,
+                name = loaded[box.id]
+            } : box).ToArray();
         }
     }
 

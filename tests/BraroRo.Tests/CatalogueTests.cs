@@ -37,15 +37,14 @@ namespace BraroRo.Tests
         }
 
         [Fact]
-        public void ClientNamesJoinTheShippedBoxesForWantedIdsOnly()
+        public void ClientNamesRenameTheShippedBoxesForWantedIdsOnly()
         {
             WriteNames(0, 501, "Kırmızı İksir", 17012, "Dolunay Kutusu (İstemci)", 17013, "Şans Kutusu (İstemci)");
 
             var loaded = BoxDefinition.WithClientNames(definitions, root);
 
-            Assert.Equal(definitions.Length + 2, loaded.Length);
-            Assert.Equal(definitions, loaded.Take(definitions.Length));
-            Assert.Contains(loaded, box => box.id == 17012 && box.name == "Dolunay Kutusu (İstemci)");
+            Assert.Equal(definitions.Select(box => box.id), loaded.Select(box => box.id));
+            Assert.Single(loaded, box => box.id == 17012 && box.name == "Dolunay Kutusu (İstemci)");
             Assert.DoesNotContain(loaded, box => box.id == 501);
         }
 
