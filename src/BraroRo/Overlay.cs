@@ -47,22 +47,22 @@ namespace BraroRo {
   readonly Application app;
   public Overlay(Application app,string root,string directory,string account,int bootstrapPID){this.app=app;
     assets=Path.Combine(directory,"demoveri");
-    string private_directory=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BraroRo","Box10");
-    Directory.CreateDirectory(private_directory);
-    string token=BoxService.Endpoint.Host+"-"+BoxService.Endpoint.Port+"-"+account;
-    journal=Path.Combine(private_directory,token+".txt");
+    string privateDirectory=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BraroRo","Box10");
+    Directory.CreateDirectory(privateDirectory);
+    string journalName=BoxService.Endpoint.Host+"-"+BoxService.Endpoint.Port+"-"+account;
+    journal=Path.Combine(privateDirectory,journalName+".txt");
     JavaScriptSerializer serializer=new JavaScriptSerializer();
     RefreshItemCatalog();
     BoxDefinition[] definitions=serializer.Deserialize<BoxDefinition[]>(File.ReadAllText(Path.Combine(assets,"boxes.json")));
     dialogReader=new BoxDialogReader(BoxDefinition.WithClientNames(definitions,root));
     if(File.Exists(journal)){
       var recorded=File.ReadAllText(journal).Trim().Split(':');
-      Guid token_value;
-      if(recorded.Length==1&&Guid.TryParseExact(recorded[0],"N",out token_value)){
-        pending=token_value.ToString("N");
+      Guid recordedToken;
+      if(recorded.Length==1&&Guid.TryParseExact(recorded[0],"N",out recordedToken)){
+        pending=recordedToken.ToString("N");
         pendingItem=17012;
-      }else if(recorded.Length==2&&int.TryParse(recorded[0],out pendingItem)&&Guid.TryParseExact(recorded[1],"N",out token_value)){
-        pending=token_value.ToString("N");
+      }else if(recorded.Length==2&&int.TryParse(recorded[0],out pendingItem)&&Guid.TryParseExact(recorded[1],"N",out recordedToken)){
+        pending=recordedToken.ToString("N");
       }
     }
     game=new GameWindow(root,bootstrapPID);
@@ -129,9 +129,9 @@ namespace BraroRo {
     double width=bounds.Width*scale,height=bounds.Height*scale;
     win.Width=Math.Min(1090,width-30);
     win.MaxHeight=height-26;
-    double height_actual=win.ActualHeight>0?win.ActualHeight:280;
+    double actualHeight=win.ActualHeight>0?win.ActualHeight:280;
     win.Left=bounds.X*scale+(width-win.Width)/2;
-    win.Top=bounds.Y*scale+Math.Max(12,(height-height_actual)/2);
+    win.Top=bounds.Y*scale+Math.Max(12,(height-actualHeight)/2);
     if(!win.IsVisible)win.Show();
     GameWindow.KeepAbove(win);
   }
@@ -315,7 +315,7 @@ namespace BraroRo {
     var iconHost=new Grid{Height=47,Margin=new Thickness(0,0,0,7)};
     var image=FindIcon(id,icons);
     if(image!=null)iconHost.Children.Add(new Image{Source=image,Stretch=Stretch.Uniform,MaxWidth=130,MaxHeight=45});
-    else{var pending=Label("#"+id,12,Muted);pending.HorizontalAlignment=HorizontalAlignment.Center;pending.VerticalAlignment=VerticalAlignment.Center;iconHost.Children.Add(pending);}
+    else{var placeholder=Label("#"+id,12,Muted);placeholder.HorizontalAlignment=HorizontalAlignment.Center;placeholder.VerticalAlignment=VerticalAlignment.Center;iconHost.Children.Add(placeholder);}
     card.Children.Add(iconHost);
     var name=Label(item.name,14,Ink);name.MinHeight=38;name.ToolTip=item.name;card.Children.Add(name);
     card.Children.Add(Label(days+(item.counted?" adet":" gün"),13,bonus?Brush("#D3BDFF"):Gold));
