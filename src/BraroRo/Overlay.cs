@@ -51,9 +51,8 @@ namespace BraroRo {
     Directory.CreateDirectory(privateDirectory);
     string journalName=BoxService.Endpoint.Host+"-"+BoxService.Endpoint.Port+"-"+account;
     journal=Path.Combine(privateDirectory,journalName+".txt");
-    JavaScriptSerializer serializer=new JavaScriptSerializer();
     RefreshItemCatalog();
-    BoxDefinition[] definitions=serializer.Deserialize<BoxDefinition[]>(File.ReadAllText(Path.Combine(assets,"boxes.json")));
+    BoxDefinition[] definitions=new JavaScriptSerializer().Deserialize<BoxDefinition[]>(File.ReadAllText(Path.Combine(assets,"boxes.json")));
     dialogReader=new BoxDialogReader(BoxDefinition.WithClientNames(definitions,root));
     if(File.Exists(journal)){
       var recorded=File.ReadAllText(journal).Trim().Split(':');
@@ -281,8 +280,7 @@ namespace BraroRo {
     try{
       DateTime updated=File.GetLastWriteTimeUtc(path);
       if(updated==itemsUpdatedAt)return;
-      var serializer=new JavaScriptSerializer();
-      var catalog=serializer.Deserialize<Dictionary<string,Item>>(File.ReadAllText(path));
+      var catalog=new JavaScriptSerializer().Deserialize<Dictionary<string,Item>>(File.ReadAllText(path));
       if(catalog==null)return;
       items=catalog;itemsUpdatedAt=updated;
     }catch(IOException){}
